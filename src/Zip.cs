@@ -277,15 +277,17 @@ namespace ZipWrapper
 		public static bool IsValidZip(FileInfo fi)
 		{
 			Zip zipfile;
-			return IsValidZip(fi, out zipfile);
+			if (!IsValidZip(fi, out zipfile))
+				return false;
+			zipfile.Close();
+			return true;
 		}
 
 		public static bool IsValidZip(FileInfo fi, out Zip zipfile)
 		{
 			try
 			{
-				// The out parameter receives an open archive that the caller must dispose; the
-				// overload without it discards the instance without closing it.
+				// The out parameter receives an open archive that the caller must dispose.
 				zipfile = new Zip(fi);
 				return true;
 			}

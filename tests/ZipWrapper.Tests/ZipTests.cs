@@ -97,6 +97,15 @@ namespace ZipWrapper.Tests
 		}
 
 		[Fact]
+		public void IsValidZip_LeavesCheckedFileUnlocked()
+		{
+			string zipName = PackTree();
+
+			Assert.True(Zip.IsValidZip(new FileInfo(zipName)));
+			File.Create(zipName).Dispose();
+		}
+
+		[Fact]
 		public void ContainsFile_IgnoresCase()
 		{
 			using (Zip zip = new Zip(PackTree()))
