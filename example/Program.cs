@@ -16,7 +16,7 @@ namespace ZipWrapper.Example
 			{
 				Zip zip = new Zip();
 				zip.ExtractProgress += PrintProgress;
-				zip.CreateZip(args[2], Path.GetFullPath(args[1]));
+				zip.CreateZip(args[2], args[1]);
 				Console.WriteLine("packed " + args[2]);
 				return 0;
 			}

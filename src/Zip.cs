@@ -38,7 +38,7 @@ namespace ZipWrapper
 						return 0;
 
 					// Example: 3 of 8 entries gives 3/8*100 = 37.5, truncated to 37.
-					return (int)((float)CurrentIndex / (float)TotalEntries * 100);
+					return (int)(CurrentIndex * 100L / TotalEntries);
 				}
 			}
 			private string _entryName;
@@ -155,9 +155,8 @@ namespace ZipWrapper
 					byte[] buffer = new byte[buffersize];
 					ExtractFile(ze, ms, buffer);
 					byte[] data = ms.ToArray();
-					// Bytes are decoded as ASCII, so any non-ASCII characters in the entry come
-					// back as '?'.
-					result = (new System.Text.ASCIIEncoding()).GetString(data, 0, data.Length);
+					// Bytes are decoded as UTF-8, which reads plain ASCII text unchanged.
+					result = (new System.Text.UTF8Encoding()).GetString(data, 0, data.Length);
 				}
 			}
 			else
@@ -330,7 +329,7 @@ namespace ZipWrapper
 			ZipOutputStream zipStream = new ZipOutputStream(targetStream);
 			// Entry names are made relative to path, so the archive holds the tree without the
 			// absolute root.
-			ZipNameTransform gaga = new ZipNameTransform(path);
+			ZipNameTransform gaga = new ZipNameTransform(Path.GetFullPath(path));
 
 			ETryFactory.NameTransform = gaga;
 
@@ -348,7 +347,7 @@ namespace ZipWrapper
 				try
 				{					
 					bool keepreading = true;
-					fileStream = new FileStream(currfile.FullName, FileMode.Open);
+					fileStream = new FileStream(currfile.FullName, FileMode.Open, FileAccess.Read);
 					do
 					{
 						int readsizeZIP = fileStream.Read(ReadBuffer, 0, buffersize);
@@ -365,6 +364,7 @@ namespace ZipWrapper
 				}
 				catch
 				{
+					targetStream.Close();
 					throw;
 				}
 				finally

@@ -53,7 +53,7 @@ namespace ZipWrapper.Tests
 			List<int> percentages = new List<int>();
 			zip.ExtractProgress += (s, e) => percentages.Add(e.Percentage);
 			MemoryStream ms = new MemoryStream();
-			zip.CreateZip(ms, MakeTree());
+			zip.CreateZip(ms, Path.GetRelativePath(Environment.CurrentDirectory, MakeTree()));
 
 			List<string> names = new List<string>();
 			using (ZipFile zf = new ZipFile(new MemoryStream(ms.ToArray())))
@@ -167,6 +167,7 @@ namespace ZipWrapper.Tests
 		public void Percentage_Truncates_ZeroForNoEntries()
 		{
 			Assert.Equal(37, new Zip.ExtractProgressEventArgs(3, 8, "x").Percentage);
+			Assert.Equal(53, new Zip.ExtractProgressEventArgs(53, 100, "x").Percentage);
 			Assert.Equal(0, new Zip.ExtractProgressEventArgs(0, 0, "x").Percentage);
 		}
 
