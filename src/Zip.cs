@@ -325,13 +325,13 @@ namespace ZipWrapper
 		{
 			List<FileInfo> listFiles = IoHelper.ListFiles(path);
 
-			ZipEntryFactory ETryFactory = new ZipEntryFactory();
+			ZipEntryFactory entryFactory = new ZipEntryFactory();
 			ZipOutputStream zipStream = new ZipOutputStream(targetStream);
 			// Entry names are made relative to path, so the archive holds the tree without the
 			// absolute root.
-			ZipNameTransform gaga = new ZipNameTransform(Path.GetFullPath(path));
+			ZipNameTransform nameTransform = new ZipNameTransform(Path.GetFullPath(path));
 
-			ETryFactory.NameTransform = gaga;
+			entryFactory.NameTransform = nameTransform;
 
 			int currentIndex = 0;
 			byte[] ReadBuffer = new byte[buffersize];
@@ -340,7 +340,7 @@ namespace ZipWrapper
 			{
 				currentIndex++;
 				OnExtractProgress(currentIndex, listFiles.Count, currfile.FullName);
-				ZipEntry entry = ETryFactory.MakeFileEntry(currfile.FullName);
+				ZipEntry entry = entryFactory.MakeFileEntry(currfile.FullName);
 				zipStream.PutNextEntry(entry);
 				
 				FileStream fileStream = null;
@@ -350,10 +350,10 @@ namespace ZipWrapper
 					fileStream = new FileStream(currfile.FullName, FileMode.Open, FileAccess.Read);
 					do
 					{
-						int readsizeZIP = fileStream.Read(ReadBuffer, 0, buffersize);
-						if (readsizeZIP > 0)
+						int readSize = fileStream.Read(ReadBuffer, 0, buffersize);
+						if (readSize > 0)
 						{
-							zipStream.Write(ReadBuffer, 0, readsizeZIP);
+							zipStream.Write(ReadBuffer, 0, readSize);
 						}
 						else
 						{
